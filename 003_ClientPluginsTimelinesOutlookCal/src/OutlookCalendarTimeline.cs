@@ -1,0 +1,53 @@
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Processing.Timelines.Timelines;
+using System;
+using System.Collections.Generic;
+using Finkit.ManicTime.Plugins.Timelines;
+using System;
+using System.Collections.Generic;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Client.ResourceManagement;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines.Dashboard;
+using Finkit.ManicTime.Processing.Timelines.Timelines;
+using System.Collections.Generic;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+	public class OutlookCalendarTimeline : Timeline
+    {
+        public List<OutlookCalendar> OutlookCalendars
+        {
+            get
+            {
+				// A missing or null entry is replaced by a new empty list that is stored back, so
+				// edits to the returned list persist.
+				var r = GetPropertyValueOrDefault<List<OutlookCalendar>>(nameof(OutlookCalendars));
+				if (r == null)
+					r = OutlookCalendars = new List<OutlookCalendar>();
+				return r;
+
+			}
+            // Stores the list itself, not a copy; later changes to it show up in the properties.
+            set => this.Properties[nameof(OutlookCalendars)] = value;
+        }
+
+		public bool UseCategories
+        {
+            get
+            {
+                // A missing value reads as false and false is written back, so the property is
+                // always present after the first read.
+                var r = GetPropertyValueOrDefault<bool?>(nameof(UseCategories));
+                if (r == null)
+                    UseCategories = false;
+                return r.GetValueOrDefault();
+            }
+            set => this.Properties[nameof(UseCategories)] = value;
+        }
+
+        public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+        {
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Plugins.Api;
+using Finkit.ManicTime.Plugins.Client.Services;
+using Finkit.ManicTime.Processing.Api;
+using Finkit.ManicTime.Shared.Plugins;
+using ModernWpf.Controls;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+    {
+        /// <summary>
+        /// Has no content of its own; the view is only a host for the wizard step.
+        /// </summary>
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            InitializeComponent();
+
+        }
+    }
+}
