@@ -39,6 +39,11 @@ namespace Plugins.Visio
       return string.Equals(application.ProcessName, StringTable.LookupString(21407), StringComparison.OrdinalIgnoreCase);
     }
 
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+      return GetActiveDocument();
+    }
+
     #endregion
 
     #region Private
