@@ -11,6 +11,9 @@ using Plugins.Socket;
 using WebSocketSharp;
 using Xunit;
 
+// Each host resets the socket plug-in's shared caches, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     public class SocketTests : IDisposable

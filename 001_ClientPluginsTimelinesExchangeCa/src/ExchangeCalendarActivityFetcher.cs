@@ -41,15 +41,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // The window is widened by one day on each side, so entries near the edges are
             // generated and then trimmed by end time below.
-            var calendar = new Timeline(
-                timelineEntityFactory,
+            var dayStartShift = globalAppSettings.DayStartTimeSpan;
+            var calendar = ExchangeCalendarImporter.GetEvents(
+                (ExchangeCalendarTimeline)timeline,
                 () => timelineEntityFactory.Create<Group>(timeline),
                 () => timelineEntityFactory.Create<Activity>(timeline),
-                startDate - 1,
-                endDate + 1);
+                dayStartShift.AddShift(startDate - 1),
+                dayStartShift.AddShift(endDate + 1),
+                office365CalenderService,
+                iIpe.Decrypt,
+                dayStartShift);
 
-            var dayStartShift = globalAppSettings.DayStartTimeSpan;
-            foreach (var a in calendar.Generate())
+            foreach (var a in calendar)
             {
                 // Keeps an entry only when its end lies between the shifted start and end days in
                 // UTC, so an entry starting before the range still counts.

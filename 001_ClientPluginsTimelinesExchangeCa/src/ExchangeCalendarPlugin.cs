@@ -1,6 +1,5 @@
 using System;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;

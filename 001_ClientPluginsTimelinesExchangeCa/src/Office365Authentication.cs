@@ -73,7 +73,7 @@ public class Office365Authentication
 			var authResult = await clientApp.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())                
                 .ExecuteAsync();
 
-			globalCredentials.SetGlobalCredentials(authResult, serializedCacheBytes, Office365TimelineFactory.AuthenticationLibraryMsalV3);
+			globalCredentials.SetGlobalCredentials(authResult, serializedCacheBytes, serializationFormatV3);
 		}
 		catch (Microsoft.Identity.Client.MsalUiRequiredException)
 		{

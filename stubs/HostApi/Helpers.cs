@@ -63,18 +63,151 @@ namespace ManicTime.Api.Lib
 
 namespace Finkit.ManicTime.Shared.Helpers
 {
+    using System.Globalization;
+    using System.Threading;
+    using Finkit.ManicTime.Shared.Logging;
+
     public static class UriParserHelper
     {
         public static Uri TryParse(string text) =>
             Uri.TryCreate(text, UriKind.Absolute, out var uri) ? uri : null;
     }
+
+    public static class ThreadHelper
+    {
+        /// <summary>Runs the work on the thread pool and logs what it throws.</summary>
+        public static void QueueUserWorkItem(Action work) =>
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    work();
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                }
+            });
+    }
+
+    /// <summary>Colours are ints 0xRRGGBB.</summary>
+    public static class ColorHelper
+    {
+        public static int RgbValuesToColor(byte red, byte green, byte blue) => (red << 16) | (green << 8) | blue;
+
+        /// <summary>"#RRGGBB" (or "#AARRGGBB") to 0xRRGGBB.</summary>
+        public static int ToRgb(string color) => ToArgb(color) & 0xFFFFFF;
+
+        public static int ToArgb(string color)
+        {
+            var hex = color.TrimStart('#');
+            var value = int.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            return hex.Length <= 6 ? unchecked((int)0xFF000000) | value : value;
+        }
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>The same text gives the same colour in every process.</summary>
+        public static int GetRandomColor(string text)
+        {
+            var hash = 17u;
+            foreach (var c in text)
+                hash = unchecked(hash * 31 + c);
+            return (int)(hash & 0xFFFFFF);
+        }
+    }
+
+    public static class EnumerableHelper
+    {
+        public static bool IsNullOrEmpty(this string text) => string.IsNullOrEmpty(text);
+
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.GetEnumerator().MoveNext();
+
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+
+    public static class SharedDateTimeHelper
+    {
+        public static string FormatIso8601(DateTimeOffset time) => time.ToString("o", CultureInfo.InvariantCulture);
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
+{
+    public static class ActivityReportActivityDisplayExtensions
+    {
+        public static string GetPluginDetailsDescription(this string displayName, string description) =>
+            string.IsNullOrEmpty(description) ? displayName : description;
+
+        public static string GetPluginTooltipDescription(this string displayName, string description) =>
+            string.IsNullOrEmpty(description) || description == displayName ? displayName : displayName + Environment.NewLine + description;
+    }
+}
+
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+    /// <summary>
+    /// The host's protection of stored passwords. Stand-in: a stored password is its UTF-8 bytes in
+    /// base64, which hides it from a glance and from nothing else.
+    /// </summary>
+    public class IPE
+    {
+        public string Decrypt(string protectedText) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(protectedText));
+    }
+}
+
+namespace Finkit.ManicTime.Client.Timelines.Messaging
+{
+    using System.Collections.Concurrent;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Finkit.ManicTime.Plugins.Timelines;
+
+    /// <summary>Stores timelines for the host and answers each save with a new timestamp.</summary>
+    public class TimelinesMessageClient
+    {
+        private long lastTimestamp;
+
+        public ConcurrentDictionary<string, Timeline> Saved { get; } = new();
+
+        public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
+        {
+            Saved[timeline.TimelineKey] = timeline;
+            return Task.FromResult(new Timeline(timeline.TimelineType, timeline.TypeName, timeline.GenericTypeName, t => timeline.DisplayName)
+            {
+                TimelineKey = timeline.TimelineKey,
+                Timestamp = Interlocked.Increment(ref lastTimestamp)
+            });
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Client.Main.Logic
+{
+    public static class ClientColorHelper
+    {
+        public static System.Windows.Media.Color FromArgb(int argb) =>
+            System.Windows.Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+    }
 }
 
 namespace Finkit.ManicTime.Shared.Logging
 {
+    /// <summary>Keeps what was logged and writes it to standard error.</summary>
     public static class ApplicationLog
     {
-        public static void WriteError(Exception exception) => Console.Error.WriteLine("error: " + exception);
+        public static System.Collections.Concurrent.ConcurrentQueue<Exception> Errors { get; } = new();
+
+        public static void WriteError(Exception exception)
+        {
+            Errors.Enqueue(exception);
+            Console.Error.WriteLine("logged: " + exception.GetBaseException().Message);
+        }
     }
 }
 

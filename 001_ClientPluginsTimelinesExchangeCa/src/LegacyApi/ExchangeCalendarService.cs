@@ -9,9 +9,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
     public class ExchangeCalendarService
     {
+        /// <summary>The environment variable that sets the EWS address.</summary>
+        public const string EndpointSetting = "EXCHANGE_EWS_URL";
+
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            var endpoint = new Uri("https://pod51004.outlook.com/EWS/Exchange.asmx");
+            var endpoint = new Uri(Environment.GetEnvironmentVariable(EndpointSetting) ?? "https://pod51004.outlook.com/EWS/Exchange.asmx");
             var binding = new BasicHttpBinding();
             binding.Security.Mode = BasicHttpSecurityMode.TransportCredentialOnly;
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;

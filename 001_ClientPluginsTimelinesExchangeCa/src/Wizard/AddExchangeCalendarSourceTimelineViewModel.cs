@@ -254,10 +254,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline exchangeCalendarTimeline;
                 if (State.EditedTimeline == null)
                 {
-                    // The new timeline is built from the "ExchangeCalendar" type, and
-                    // SourceTypeName is set to the same string.
-                    exchangeCalendarTimeline = ((ExchangeCalendarTimeline)_timelineFactory.Create("ExchangeCalendar", "ExchangeCalendar"));
-                    exchangeCalendarTimeline.SourceTypeName = "ExchangeCalendar";
+                    // The new timeline is built from the plug-in's timeline type, and
+                    // SourceTypeName is the plug-in's source type.
+                    exchangeCalendarTimeline = ((ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName));
+                    exchangeCalendarTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                 {

@@ -1,0 +1,116 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+using Example;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Starts the calendar services' stand-in on a data file for the tests that need it.</summary>
+    public sealed class ServersFixture : IDisposable
+    {
+        public const int Port = 8791;
+        private readonly Process process;
+
+        public ServersFixture()
+        {
+            var data = Path.Combine(Path.GetTempPath(), $"calendar-data-{Guid.NewGuid()}.json");
+            File.WriteAllText(data, """
+                {
+                  "ews": {
+                    "user": "alice@example.org",
+                    "password": "secret",
+                    "items": [
+                      { "id": "ev1", "subject": "Review", "location": "Room 4", "categories": ["Work", "Team"], "start": "2026-12-15T09:00:00Z", "end": "2026-12-15T10:30:00Z" },
+                      { "id": "ev2", "subject": "Night shift", "start": "2026-12-14T22:00:00Z", "end": "2026-12-15T02:00:00Z" },
+                      { "id": "ev3", "subject": "Holiday", "isAllDay": true, "start": "2026-12-15T00:00:00Z", "end": "2026-12-16T00:00:00Z" },
+                      { "id": "ev4", "subject": "Trip", "isAllDay": true, "start": "2026-12-14T00:00:00Z", "end": "2026-12-15T00:00:00Z" },
+                      { "id": "ev5", "subject": "Later", "start": "2026-12-18T09:00:00Z", "end": "2026-12-18T10:00:00Z" }
+                    ]
+                  }
+                }
+                """);
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Servers.dll")}\" \"{data}\" {Port}")
+            {
+                RedirectStandardOutput = true
+            });
+            process.StandardOutput.ReadLine();
+            Environment.SetEnvironmentVariable(ExchangeCalendarService.EndpointSetting, $"http://127.0.0.1:{Port}/EWS/Exchange.asmx");
+        }
+
+        public void Dispose() => process.Kill();
+    }
+
+    public class ExchangeTests : IClassFixture<ServersFixture>
+    {
+        private const string Type = "ManicTime/ExchangeCalendar";
+        private readonly PluginHost host = new PluginHost();
+
+        private static string Settings(string json)
+        {
+            var path = Path.Combine(Path.GetTempPath(), $"exchange-{Guid.NewGuid()}.json");
+            File.WriteAllText(path, json);
+            return path;
+        }
+
+        // The stored password is "secret" in the host's protected form.
+        private static readonly string Credentials = Settings("""{ "ExOver2013.UserId": "alice@example.org", "ExOver2013.UserPassword": "c2VjcmV0" }""");
+
+        [Fact]
+        public void DayViewLoadsTheDaysItemsFromTheService()
+        {
+            var output = new StringWriter();
+
+            Assert.Equal(0, Program.DayView(host, Type, Credentials, new DateTime(2026, 12, 15), output));
+
+            Assert.Equal(new[]
+            {
+                "Sessions and School Meetings | 2026-12-15 09:00 | 2026-12-15 10:30 | Review (Room 4) [Work • Team]",
+                "Sessions and School Meetings | 2026-12-15 00:00 | 2026-12-15 02:00 | Night shift",
+                "Sessions and School Meetings | 2026-12-15 00:00 | 2026-12-17 00:00 | Holiday (inactive)",
+            }, output.ToString().TrimEnd().Split(Environment.NewLine));
+        }
+
+        [Fact]
+        public void FetcherKeepsItemsByEndTime()
+        {
+            var output = new StringWriter();
+
+            Assert.Equal(0, Program.Fetch(host, Type, Credentials, Program.ParseDay("2026-12-15"), Program.ParseDay("2026-12-16"), output));
+
+            Assert.Equal(new[]
+            {
+                "Sessions and School Meetings | 2026-12-15 09:00 | 2026-12-15 10:30 | Review (Room 4) [Work • Team]",
+                "Sessions and School Meetings | 2026-12-14 22:00 | 2026-12-15 02:00 | Night shift",
+            }, output.ToString().TrimEnd().Split(Environment.NewLine));
+        }
+
+        [Fact]
+        public void ImportFailsWithTheServicesErrorOrWithoutCredentials()
+        {
+            var wrongPassword = new StringWriter();
+            var noCredentials = new StringWriter();
+
+            Assert.Equal(1, Program.Fetch(host, Type, Settings("""{ "ExOver2013.UserId": "alice@example.org", "ExOver2013.UserPassword": "d3Jvbmc=" }"""),
+                Program.ParseDay("2026-12-15"), Program.ParseDay("2026-12-15"), wrongPassword));
+            Assert.Equal(1, Program.Fetch(host, Type, Settings("{}"), Program.ParseDay("2026-12-15"), Program.ParseDay("2026-12-15"), noCredentials));
+
+            Assert.Contains("unauthorized", wrongPassword.ToString());
+            Assert.Equal("error: Credentials for exchange legacy api were not found.", noCredentials.ToString().TrimEnd());
+        }
+
+        [Fact]
+        public void PluginRegistersItsTimelineAndSourceType()
+        {
+            var output = new StringWriter();
+
+            Program.Types(host, output);
+
+            Assert.Contains("timeline type ManicTime/ExchangeCalendar: ManicTime.Plugin.ExchangeCalendar.Name; factory: yes; entity factory: yes; "
+                + "wizard: AddExchangeCalendarSourceTimelineViewModel; day view loader: ExchangeCalendarDayViewLoader; activity fetcher: ExchangeCalendarActivityFetcher",
+                output.ToString());
+            Assert.Contains("source type ManicTime/ExchangeCalendar: ManicTime.Plugin.ExchangeCalendar.MenuItemText", output.ToString());
+        }
+    }
+}
