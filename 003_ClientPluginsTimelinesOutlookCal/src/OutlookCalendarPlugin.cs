@@ -1,15 +1,13 @@
-using ClientPlugins.Timelines.Alarm.DayView;
+using System;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client;
-using Finkit.ManicTime.Common.Dialogs;
-using Finkit.ManicTime.Common.TimeDurationPickerViewControl;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Client.ResourceManagement;
-using Finkit.ManicTime.Plugins.Client.Services;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Processing.Timelines.Timelines;
-using Finkit.ManicTime.Processing.Timelines.TimeZoneSplit;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Shared.Time;
 using ManicTime;
 
@@ -27,5 +25,44 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		/// Used as a resource key for the display name, so changing it breaks the lookup.
 		/// </summary>
 		private const string TimelineGenericTypeName = "ManicTime.Plugin.OutlookCalendar.Name";
+
+		public OutlookCalendarPlugin(
+			ITranslator translator,
+			ITimelineTypeRegistry timelineTypeRegistry,
+			ISourceTypeRegistry sourceTypeRegistry,
+			PluginContext pluginContext,
+			OutlookCalendarDayViewLoader loader,
+			Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+			OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+		{
+			var timelineType = new TimelineType(
+					pluginContext.Spec,
+					TimelineTypeName,
+					() => translator.GetTranslation(TimelineGenericTypeName))
+				.WithAllowMultipleInstances(true);
+
+			timelineTypeRegistry.RegisterTimeline(timelineType);
+			timelineTypeRegistry.RegisterTimelineFactory(
+				TimelineTypeName,
+				() => new OutlookCalendarTimeline(
+					timelineType,
+					TimelineTypeName,
+					TimelineTypeName,
+					timeline => timeline.TimelineType.GetDefaultDisplayName()));
+			timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+
+			sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+			sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+			sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, outlookCalendarActivityFetcher);
+
+			sourceTypeRegistry.RegisterSourceType(
+				new SourceType(
+					SourceTypeName,
+					() => translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.MenuItemText"),
+					PluginOrder.OutlookCalendarTimeline)
+				.WithHelpTopic(WebTopics.HelpAddOutlookTimeline)
+				.WithIcon32Path("resource://OutlookCalendarIcon32")
+				.WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.MenuItemDescription")));
+		}
 	}
 }

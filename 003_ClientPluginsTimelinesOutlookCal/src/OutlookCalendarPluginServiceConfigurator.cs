@@ -1,8 +1,6 @@
-using Finkit.ManicTime.Plugins.Client.Services;
 using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.ManicTimeInstance;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
-using ModernWpf;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -15,6 +13,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			// Singletons: one loader and one fetcher are shared by every timeline of this type.
 			services.AddSingleton<OutlookCalendarDayViewLoader>();
 			services.AddSingleton<OutlookCalendarActivityFetcher>();
+			// Transient so each open of the add-timeline wizard starts with a fresh view model.
+			services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
 		}
 
 	}

@@ -1,15 +1,11 @@
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Processing.Timelines.Timelines;
 using System;
 using System.Collections.Generic;
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
 using System.Collections.Generic;
 using Finkit.ManicTime.Plugins;
-using Finkit.ManicTime.Plugins.Client.ResourceManagement;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.Timelines.Dashboard;
-using Finkit.ManicTime.Processing.Timelines.Timelines;
 using System.Collections.Generic;
 
 namespace ClientPlugins.Timelines.OutlookCalendar

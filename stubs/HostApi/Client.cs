@@ -57,6 +57,7 @@ namespace Finkit.ManicTime.Client.Views
     {
         public const string HelpAddExchangeTimeline = "help/add-exchange-timeline";
         public const string HelpAddGoogleTimeline = "help/add-google-timeline";
+        public const string HelpAddOutlookTimeline = "help/add-outlook-timeline";
         public const string AuthenticationIssues = "help/authentication-issues";
     }
 }

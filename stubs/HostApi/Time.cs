@@ -9,7 +9,7 @@ namespace Finkit.ManicTime.Shared.AppSettings
     {
         public TimeSpan DayStartTimeSpan { get; set; }
 
-        public GlobalAppSettings GetSnapshot() => new GlobalAppSettings { DayStartTimeSpan = DayStartTimeSpan };
+        public GlobalAppSettings GetSnapshot(object owner = null, bool refresh = false) => new GlobalAppSettings { DayStartTimeSpan = DayStartTimeSpan };
     }
 }
 
@@ -55,6 +55,11 @@ namespace Finkit.ManicTime.Shared.Time
 
 namespace Finkit.ManicTime.Shared.TimeProviders
 {
+    public static class Clock
+    {
+        public static DateTime Now() => DateTime.Now;
+    }
+
     public static class ClockExtensions
     {
         public static DateTime ToClockLocalTime(this DateTime dateTime) =>

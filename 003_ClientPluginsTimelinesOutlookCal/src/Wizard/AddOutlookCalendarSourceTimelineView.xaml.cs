@@ -1,9 +1,5 @@
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Plugins.Api;
-using Finkit.ManicTime.Plugins.Client.Services;
-using Finkit.ManicTime.Processing.Api;
 using Finkit.ManicTime.Shared.Plugins;
-using ModernWpf.Controls;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -12,7 +12,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.TimeProviders;
-using Finkit.ManicTime.Client.Views.ErrorHandling;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Common;
@@ -241,8 +240,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 {
                     // A new timeline is created here and is added to State only after the test
                     // import succeeds.
-                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create("Outlook", "Outlook");
-                    timeline.SourceTypeName = "Outlook";
+                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ClientPlugins.Timelines.OutlookCalendar;
+using Example;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Xunit;
+
+namespace Tests
+{
+    public class OutlookTests
+    {
+        private readonly PluginHost host = new PluginHost();
+
+        [Fact]
+        public void PluginRegistersItsTimelineAndSourceType()
+        {
+            var output = new StringWriter();
+
+            Program.Types(host, output);
+
+            Assert.Contains("timeline type ManicTime/OutlookCalendar: ManicTime.Plugin.OutlookCalendar.Name; factory: yes; entity factory: yes; "
+                + "wizard: AddOutlookCalendarSourceTimelineViewModel; day view loader: OutlookCalendarDayViewLoader; activity fetcher: OutlookCalendarActivityFetcher",
+                output.ToString());
+            Assert.Contains("source type ManicTime/OutlookCalendar: ManicTime.Plugin.OutlookCalendar.MenuItemText", output.ToString());
+        }
+
+        [Fact]
+        public void DayViewLoaderReportsEachUnreachableTimelineAndGoesOn()
+        {
+            var first = host.Registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+            var second = host.Registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+            var reports = new List<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)>();
+            var bothReported = new CountdownEvent(2);
+
+            host.Registry.DayViewLoaders[OutlookCalendarPlugin.TimelineTypeName].BeginLoad(
+                new Dictionary<Timeline, object> { [first] = null, [second] = null }, new DateTime(2026, 12, 15), new DateTime(2026, 12, 16),
+                (results, error) =>
+                {
+                    lock (reports)
+                        reports.Add((results, error));
+                    bothReported.Signal();
+                });
+
+            Assert.True(bothReported.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { first, second }, reports.Select(report => report.Results.Keys.Single()));
+            Assert.All(reports, report => Assert.Null(report.Results.Values.Single()));
+            Assert.All(reports, report => Assert.NotNull(report.Error));
+        }
+
+        private static Group NewGroup(string name) => new Group { DisplayName = name };
+
+        [Fact]
+        public void GroupsFallBackToTheLatestDefault()
+        {
+            var groups = new OutlookGroups { NewGroup("Work") };
+            Assert.Throws<Exception>(() => groups.GetGroup("Work"));
+
+            var firstDefault = NewGroup("Calendar A");
+            var secondDefault = NewGroup("Calendar B");
+            groups.SetDefaultGroup(firstDefault);
+            groups.SetDefaultGroup(secondDefault);
+
+            Assert.DoesNotContain(firstDefault, groups);
+            Assert.Same(secondDefault, groups.GetGroup(null));
+            Assert.Same(secondDefault, groups.GetGroup("Travel"));
+            Assert.Same(secondDefault, groups.GetGroup("work"));
+        }
+
+        [Fact]
+        public void OnlyTheFirstCategoryMatches()
+        {
+            var groups = new OutlookGroups { NewGroup("Work"), NewGroup("Travel") };
+            groups.SetDefaultGroup(NewGroup("Calendar"));
+
+            Assert.Equal("Work", groups.GetGroup(" Work , Travel").DisplayName);
+            Assert.Equal("Calendar", groups.GetGroup("Home, Travel").DisplayName);
+        }
+
+        [Fact]
+        public void CategoryColourOutsideTheTableThrows()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
+            Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(-1));
+        }
+    }
+}
