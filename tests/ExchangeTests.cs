@@ -2,11 +2,17 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+using ClientPlugins.Timelines.GoogleCalendar;
 using Example;
 using Xunit;
 
 namespace Tests
 {
+    [CollectionDefinition("servers")]
+    public class ServersCollection : ICollectionFixture<ServersFixture>
+    {
+    }
+
     /// <summary>Starts the calendar services' stand-in on a data file for the tests that need it.</summary>
     public sealed class ServersFixture : IDisposable
     {
@@ -28,6 +34,20 @@ namespace Tests
                       { "id": "ev4", "subject": "Trip", "isAllDay": true, "start": "2026-12-14T00:00:00Z", "end": "2026-12-15T00:00:00Z" },
                       { "id": "ev5", "subject": "Later", "start": "2026-12-18T09:00:00Z", "end": "2026-12-18T10:00:00Z" }
                     ]
+                  },
+                  "google": {
+                    "token": "google-test-token",
+                    "calendars": [
+                      { "id": "work", "summary": "Work", "backgroundColor": "#4986e7", "events": [
+                        { "id": "e1", "summary": "Standup", "location": "Room 1", "start": { "dateTime": "2026-12-15T09:00:00Z" }, "end": { "dateTime": "2026-12-15T09:15:00Z" } },
+                        { "id": "e2", "summary": "Holiday", "start": { "date": "2026-12-15" }, "end": { "date": "2026-12-16" } },
+                        { "id": "e3", "summary": "Early", "start": { "dateTime": "2026-12-15T00:00:00Z" }, "end": { "dateTime": "2026-12-15T01:00:00Z" } },
+                        { "id": "e4", "summary": "Next day", "start": { "dateTime": "2026-12-16T10:00:00Z" }, "end": { "dateTime": "2026-12-16T11:00:00Z" } } ] },
+                      { "id": "home", "summary": "Home", "backgroundColor": "#16a765", "events": [
+                        { "id": "h1", "summary": "Dinner", "start": { "dateTime": "2026-12-15T18:00:00Z" }, "end": { "dateTime": "2026-12-15T19:00:00Z" } } ] },
+                      { "id": "other", "summary": "Other", "backgroundColor": "#000000", "events": [
+                        { "id": "o1", "summary": "Not chosen", "start": { "dateTime": "2026-12-15T12:00:00Z" }, "end": { "dateTime": "2026-12-15T13:00:00Z" } } ] }
+                    ]
                   }
                 }
                 """);
@@ -37,12 +57,14 @@ namespace Tests
             });
             process.StandardOutput.ReadLine();
             Environment.SetEnvironmentVariable(ExchangeCalendarService.EndpointSetting, $"http://127.0.0.1:{Port}/EWS/Exchange.asmx");
+            Environment.SetEnvironmentVariable(GoogleCalendarService.ApiAddressSetting, $"http://127.0.0.1:{Port}/calendar/v3/");
         }
 
         public void Dispose() => process.Kill();
     }
 
-    public class ExchangeTests : IClassFixture<ServersFixture>
+    [Collection("servers")]
+    public class ExchangeTests
     {
         private const string Type = "ManicTime/ExchangeCalendar";
         private readonly PluginHost host = new PluginHost();

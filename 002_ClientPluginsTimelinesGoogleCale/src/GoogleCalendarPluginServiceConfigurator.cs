@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,5 +26,7 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
+        // Transient so each open of the add-timeline wizard starts with a fresh view model.
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the calendar web services, listening on 127.0.0.1 with data from a JSON file:
-//   EWS FindItem at /EWS/Exchange.asmx (Basic credentials checked, items filtered by the calendar view).
+//   EWS FindItem at /EWS/Exchange.asmx (Basic credentials checked, items filtered by the calendar view);
+//   Google Calendar v3 at /calendar/v3/: users/me/calendarList and calendars/{id}/events (bearer token
+//   checked, events overlapping timeMin..timeMax).
 // Usage: Servers DATA.json [PORT]
 using System;
 using System.IO;
@@ -30,9 +32,12 @@ namespace Servers
                 var context = listener.GetContext();
                 try
                 {
-                    var (status, contentType, body) = context.Request.Url.AbsolutePath.EndsWith("/EWS/Exchange.asmx", StringComparison.OrdinalIgnoreCase)
+                    var path = context.Request.Url.AbsolutePath;
+                    var (status, contentType, body) = path.EndsWith("/EWS/Exchange.asmx", StringComparison.OrdinalIgnoreCase)
                         ? FindItem(data.RootElement.GetProperty("ews"), context.Request)
-                        : (404, "text/plain", "not found");
+                        : path.StartsWith("/calendar/v3/", StringComparison.Ordinal)
+                            ? Calendar(data.RootElement.GetProperty("google"), context.Request, path["/calendar/v3/".Length..])
+                            : (404, "text/plain", "not found");
                     Reply(context.Response, status, contentType, body);
                 }
                 catch (Exception ex)
@@ -51,6 +56,34 @@ namespace Servers
                 response.AddHeader("WWW-Authenticate", "Basic realm=\"EWS\"");
             response.OutputStream.Write(bytes);
             response.Close();
+        }
+
+        private static (int, string, string) Calendar(JsonElement google, HttpListenerRequest request, string path)
+        {
+            if (request.Headers["Authorization"] != "Bearer " + google.GetProperty("token").GetString())
+                return (401, "application/json", "{\"error\":{\"code\":401,\"message\":\"Invalid Credentials\"}}");
+
+            var calendars = google.GetProperty("calendars").EnumerateArray().ToList();
+            if (path == "users/me/calendarList")
+                return (200, "application/json", JsonSerializer.Serialize(new
+                {
+                    items = calendars.Select(c => new { id = c.GetProperty("id").GetString(), summary = c.GetProperty("summary").GetString(), backgroundColor = c.GetProperty("backgroundColor").GetString() })
+                }));
+
+            var parts = path.Split('/');
+            var calendar = calendars.SingleOrDefault(c => parts.Length == 3 && parts[0] == "calendars" && parts[2] == "events" && c.GetProperty("id").GetString() == Uri.UnescapeDataString(parts[1]));
+            if (calendar.ValueKind == JsonValueKind.Undefined)
+                return (404, "application/json", "{\"error\":{\"code\":404,\"message\":\"Not Found\"}}");
+
+            var from = DateTimeOffset.Parse(request.QueryString["timeMin"]);
+            var to = DateTimeOffset.Parse(request.QueryString["timeMax"]);
+            static DateTimeOffset Moment(JsonElement time) => time.TryGetProperty("dateTime", out var dateTime)
+                ? DateTimeOffset.Parse(dateTime.GetString())
+                : new DateTimeOffset(DateTime.Parse(time.GetProperty("date").GetString()), TimeSpan.Zero);
+            var events = calendar.GetProperty("events").EnumerateArray()
+                .Where(e => Moment(e.GetProperty("start")) < to && Moment(e.GetProperty("end")) > from)
+                .Select(e => e.GetRawText());
+            return (200, "application/json", "{\"items\":[" + string.Join(",", events) + "]}");
         }
 
         private static (int, string, string) FindItem(JsonElement ews, HttpListenerRequest request)

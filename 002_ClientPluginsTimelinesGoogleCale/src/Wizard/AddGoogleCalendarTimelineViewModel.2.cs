@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Finkit.ManicTime.Shared.Helpers;
-using Google.Apis.Calendar.v3.Data;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {

@@ -227,9 +227,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				// A new timeline cannot be saved before a successful sign-in.
 				if (this.credentials == null) return false;
 
-				timeline = (GoogleCalendarTimeline)this.timelineFactory.Create(SourceNames.GoogleCalendarSourceName, string.Empty);
+				timeline = (GoogleCalendarTimeline)this.timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, string.Empty);
 				timeline.SourceAddress = "";
-				timeline.SourceTypeName = SourceNames.GoogleCalendarSourceName;
+				timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 				timeline.TimelineKey = this.token;
 			}
 			else
