@@ -30,11 +30,15 @@ namespace Tests
             host = new PluginHost(contentRoot);
         }
 
-        private List<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)> Load(params Timeline[] timelines)
+        private List<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)> Load(params Timeline[] timelines) =>
+            LoadDay(host, Type, timelines);
+
+        /// <summary>Runs the registered day view loader over 2026-12-15 and waits for a report per timeline.</summary>
+        public static List<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)> LoadDay(PluginHost host, string type, params Timeline[] timelines)
         {
             var reports = new List<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
             var reported = new CountdownEvent(timelines.Length);
-            host.Registry.DayViewLoaders[Type].BeginLoad(timelines.ToDictionary(t => t, t => (object)null), new DateTime(2026, 12, 15), new DateTime(2026, 12, 16),
+            host.Registry.DayViewLoaders[type].BeginLoad(timelines.ToDictionary(t => t, t => (object)null), new DateTime(2026, 12, 15), new DateTime(2026, 12, 16),
                 (results, error) =>
                 {
                     lock (reports)

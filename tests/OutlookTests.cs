@@ -1,13 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using ClientPlugins.Timelines.OutlookCalendar;
 using Example;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.Timelines;
 using Xunit;
 
 namespace Tests
@@ -34,19 +30,8 @@ namespace Tests
         {
             var first = host.Registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
             var second = host.Registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
-            var reports = new List<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)>();
-            var bothReported = new CountdownEvent(2);
+            var reports = GoogleTests.LoadDay(host, OutlookCalendarPlugin.TimelineTypeName, first, second);
 
-            host.Registry.DayViewLoaders[OutlookCalendarPlugin.TimelineTypeName].BeginLoad(
-                new Dictionary<Timeline, object> { [first] = null, [second] = null }, new DateTime(2026, 12, 15), new DateTime(2026, 12, 16),
-                (results, error) =>
-                {
-                    lock (reports)
-                        reports.Add((results, error));
-                    bothReported.Signal();
-                });
-
-            Assert.True(bothReported.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(new[] { first, second }, reports.Select(report => report.Results.Keys.Single()));
             Assert.All(reports, report => Assert.Null(report.Results.Values.Single()));
             Assert.All(reports, report => Assert.NotNull(report.Error));
