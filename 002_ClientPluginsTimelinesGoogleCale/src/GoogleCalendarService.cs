@@ -46,7 +46,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var calendars = await GetCalendars(timelineKey, await GetAccessToken(timelineKey).ConfigureAwait(false)).ConfigureAwait(false);
+            var calendars = await GetCalendars(await GetAccessToken(timelineKey).ConfigureAwait(false)).ConfigureAwait(false);
             return calendars.Select(calendar => new GoogleCalendarListItem { Id = calendar.Id, Title = calendar.Title, Color = calendar.Color }).ToArray();
         }
 
@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public async Task<IEnumerable<GoogleCalendarModel>> GetCalendarEvents(string timelineKey, DateTime from, DateTime to, string[] calendarIds)
         {
             var accessToken = await GetAccessToken(timelineKey).ConfigureAwait(false);
-            var calendars = (await GetCalendars(timelineKey, accessToken).ConfigureAwait(false))
+            var calendars = (await GetCalendars(accessToken).ConfigureAwait(false))
                 .Where(calendar => calendarIds != null && calendarIds.Contains(calendar.Id))
                 .ToList();
 
@@ -77,7 +77,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             return calendars;
         }
 
-        private async Task<List<GoogleCalendarModel>> GetCalendars(string timelineKey, string accessToken) =>
+        private async Task<List<GoogleCalendarModel>> GetCalendars(string accessToken) =>
             (await GetItems(accessToken, "users/me/calendarList").ConfigureAwait(false))
                 .Select(item => new GoogleCalendarModel
                 {
