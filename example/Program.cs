@@ -48,9 +48,9 @@ namespace Example
                     Types(host, Console.Out);
                     return 0;
                 case "dayview" when args.Length == 4:
-                    return DayView(host, args[1], args[2], DateTime.Parse(args[3], CultureInfo.InvariantCulture), Console.Out);
+                    return DayView(host, TypeName(host, args[1]), args[2], DateTime.Parse(args[3], CultureInfo.InvariantCulture), Console.Out);
                 case "fetch" when args.Length == 5:
-                    return Fetch(host, args[1], args[2], ParseDay(args[3]), ParseDay(args[4]), Console.Out);
+                    return Fetch(host, TypeName(host, args[1]), args[2], ParseDay(args[3]), ParseDay(args[4]), Console.Out);
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -156,6 +156,10 @@ namespace Example
                 return 1;
             }
         }
+
+        /// <summary>A registered timeline type name as given, or the registered one whose part after its '/' is given.</summary>
+        private static string TypeName(PluginHost host, string name) =>
+            host.Registry.TimelineTypes.Keys.FirstOrDefault(typeName => typeName == name || typeName.EndsWith("/" + name, StringComparison.Ordinal)) ?? name;
 
         public static int ParseDay(string date) => DateOnly.Parse(date, CultureInfo.InvariantCulture).DayNumber;
 

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Example;
@@ -41,7 +43,8 @@ namespace Tests
                       { "id": "work", "summary": "Work", "backgroundColor": "#4986e7", "events": [
                         { "id": "e1", "summary": "Standup", "location": "Room 1", "start": { "dateTime": "2026-12-15T09:00:00Z" }, "end": { "dateTime": "2026-12-15T09:15:00Z" } },
                         { "id": "e2", "summary": "Holiday", "start": { "date": "2026-12-15" }, "end": { "date": "2026-12-16" } },
-                        { "id": "e3", "summary": "Early", "start": { "dateTime": "2026-12-15T00:00:00Z" }, "end": { "dateTime": "2026-12-15T01:00:00Z" } },
+                        { "id": "e3", "summary": "Overnight", "start": { "dateTime": "2026-12-14T23:00:00Z" }, "end": { "dateTime": "2026-12-15T01:00:00Z" } },
+                        { "id": "e5", "summary": "Late", "start": { "dateTime": "2026-12-14T22:00:00Z" }, "end": { "dateTime": "2026-12-15T00:00:00Z" } },
                         { "id": "e4", "summary": "Next day", "start": { "dateTime": "2026-12-16T10:00:00Z" }, "end": { "dateTime": "2026-12-16T11:00:00Z" } } ] },
                       { "id": "home", "summary": "Home", "backgroundColor": "#16a765", "events": [
                         { "id": "h1", "summary": "Dinner", "start": { "dateTime": "2026-12-15T18:00:00Z" }, "end": { "dateTime": "2026-12-15T19:00:00Z" } } ] },
@@ -66,7 +69,7 @@ namespace Tests
     [Collection("servers")]
     public class ExchangeTests
     {
-        private const string Type = "ManicTime/ExchangeCalendar";
+        private const string Type = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
         private readonly PluginHost host = new PluginHost();
 
         private static string Settings(string json)
@@ -92,6 +95,12 @@ namespace Tests
                 "Sessions and School Meetings | 2026-12-15 00:00 | 2026-12-15 02:00 | Night shift",
                 "Sessions and School Meetings | 2026-12-15 00:00 | 2026-12-17 00:00 | Holiday (inactive)",
             }, output.ToString().TrimEnd().Split(Environment.NewLine));
+
+            var timeline = host.Registry.Create(Type, Type);
+            timeline.Properties["ExOver2013.UserId"] = "alice@example.org";
+            timeline.Properties["ExOver2013.UserPassword"] = "c2VjcmV0";
+            Assert.Equal(new[] { "Sessions and School Meetings" },
+                GoogleTests.LoadDay(host, Type, timeline).Single().Results[timeline].Activities.Select(a => a.Group.DisplayKey).Distinct());
         }
 
         [Fact]
@@ -123,16 +132,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PluginRegistersItsTimelineAndSourceType()
-        {
-            var output = new StringWriter();
-
-            Program.Types(host, output);
-
-            Assert.Contains("timeline type ManicTime/ExchangeCalendar: ManicTime.Plugin.ExchangeCalendar.Name; factory: yes; entity factory: yes; "
-                + "wizard: AddExchangeCalendarSourceTimelineViewModel; day view loader: ExchangeCalendarDayViewLoader; activity fetcher: ExchangeCalendarActivityFetcher",
-                output.ToString());
-            Assert.Contains("source type ManicTime/ExchangeCalendar: ManicTime.Plugin.ExchangeCalendar.MenuItemText", output.ToString());
-        }
+        public void PluginRegistersItsTimelineAndSourceType() =>
+            GoogleTests.AssertTypeListed(host, Type, "AddExchangeCalendarSourceTimelineViewModel", "ExchangeCalendarDayViewLoader", "ExchangeCalendarActivityFetcher");
     }
 }

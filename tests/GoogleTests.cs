@@ -49,6 +49,21 @@ namespace Tests
             return reports;
         }
 
+        /// <summary>
+        /// Checks the `types` lines of a plug-in whose timeline and source type are both named TYPE,
+        /// "VENDOR/NAME", with the translation keys "VENDOR.Plugin.NAME.*".
+        /// </summary>
+        internal static void AssertTypeListed(PluginHost host, string type, string wizard, string loader, string fetcher)
+        {
+            var output = new StringWriter();
+            Program.Types(host, output);
+
+            var keys = type.Replace("/", ".Plugin.");
+            Assert.Contains($"timeline type {type}: {keys}.Name; factory: yes; entity factory: yes; "
+                + $"wizard: {wizard}; day view loader: {loader}; activity fetcher: {fetcher}", output.ToString());
+            Assert.Contains($"source type {type}: {keys}.MenuItemText", output.ToString());
+        }
+
         private GoogleCalendarTimeline Timeline(string key, params string[] calendars)
         {
             var timeline = (GoogleCalendarTimeline)host.Registry.Create(Type, Type);
@@ -67,6 +82,7 @@ namespace Tests
             Assert.Equal(new[]
             {
                 "Work | 2026-12-15 09:00 | 2026-12-15 09:15 | Standup (Room 1)",
+                "Work | 2026-12-15 00:00 | 2026-12-15 01:00 | Overnight",
                 "Home | 2026-12-15 18:00 | 2026-12-15 19:00 | Dinner",
             }, output.ToString().TrimEnd().Split(Environment.NewLine));
         }
@@ -76,8 +92,8 @@ namespace Tests
         {
             var activities = Load(Timeline("key1", "work", "home")).Single().Results.Values.Single().Activities.ToList();
 
-            Assert.Equal(new[] { "work-e1", "home-h1" }, activities.Select(a => a.SourceId));
-            Assert.Equal(new[] { ("work", "Work", 0x4986e7), ("home", "Home", 0x16a765) },
+            Assert.Equal(new[] { "work-e1", "work-e3", "home-h1" }, activities.Select(a => a.SourceId));
+            Assert.Equal(new[] { ("work", "Work", 0x4986e7), ("work", "Work", 0x4986e7), ("home", "Home", 0x16a765) },
                 activities.Select(a => (a.Group.SourceId, a.Group.DisplayName, a.Group.Color)));
         }
 
@@ -93,6 +109,7 @@ namespace Tests
                 "Work | 2026-12-16 10:00 | 2026-12-16 11:00 | Next day",
                 "Home | 2026-12-15 18:00 | 2026-12-15 19:00 | Dinner",
                 "Work | 2026-12-15 09:00 | 2026-12-15 09:15 | Standup (Room 1)",
+                "Work | 2026-12-15 00:00 | 2026-12-15 01:00 | Overnight",
             }, output.ToString().TrimEnd().Split(Environment.NewLine));
         }
 
@@ -111,16 +128,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PluginRegistersItsTimelineAndSourceType()
-        {
-            var output = new StringWriter();
-
-            Program.Types(host, output);
-
-            Assert.Contains("timeline type ManicTime/GoogleCalendar: ManicTime.Plugin.GoogleCalendar.Name; factory: yes; entity factory: yes; "
-                + "wizard: AddGoogleCalendarTimelineViewModel; day view loader: GoogleCalendarDayViewLoader; activity fetcher: GoogleCalendarActivityFetcher",
-                output.ToString());
-            Assert.Contains("source type ManicTime/GoogleCalendar: ManicTime.Plugin.GoogleCalendar.MenuItemText", output.ToString());
-        }
+        public void PluginRegistersItsTimelineAndSourceType() =>
+            AssertTypeListed(host, Type, "AddGoogleCalendarTimelineViewModel", "GoogleCalendarDayViewLoader", "GoogleCalendarActivityFetcher");
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using ClientPlugins.Timelines.OutlookCalendar;
 using Example;
@@ -13,17 +12,8 @@ namespace Tests
         private readonly PluginHost host = new PluginHost();
 
         [Fact]
-        public void PluginRegistersItsTimelineAndSourceType()
-        {
-            var output = new StringWriter();
-
-            Program.Types(host, output);
-
-            Assert.Contains("timeline type ManicTime/OutlookCalendar: ManicTime.Plugin.OutlookCalendar.Name; factory: yes; entity factory: yes; "
-                + "wizard: AddOutlookCalendarSourceTimelineViewModel; day view loader: OutlookCalendarDayViewLoader; activity fetcher: OutlookCalendarActivityFetcher",
-                output.ToString());
-            Assert.Contains("source type ManicTime/OutlookCalendar: ManicTime.Plugin.OutlookCalendar.MenuItemText", output.ToString());
-        }
+        public void PluginRegistersItsTimelineAndSourceType() =>
+            GoogleTests.AssertTypeListed(host, OutlookCalendarPlugin.TimelineTypeName, "AddOutlookCalendarSourceTimelineViewModel", "OutlookCalendarDayViewLoader", "OutlookCalendarActivityFetcher");
 
         [Fact]
         public void DayViewLoaderReportsEachUnreachableTimelineAndGoesOn()

@@ -84,9 +84,12 @@ namespace Tests
         public void MappedProcessNameAnswersFromItsFamilysMessage()
         {
             Send("{\"ProcessName\":\"Chrome\",\"Url\":\"https://chrome.test/\",\"IsPrivate\":false}");
+            Send("{\"ProcessName\":\"firefox\",\"Url\":\"https://firefox.test/\",\"IsPrivate\":true}");
 
             Assert.Equal("https://chrome.test/", Document("msedge")?.DocumentName);
             Assert.Equal(ApplicationStatus.Active, Status("MSEDGE"));
+            Assert.Equal("https://firefox.test/", Document("FirefoxCP")?.DocumentName);
+            Assert.Equal(ApplicationStatus.Secured, Status("FirefoxCP"));
         }
 
         [Fact]

@@ -46,8 +46,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 (ExchangeCalendarTimeline)timeline,
                 () => timelineEntityFactory.Create<Group>(timeline),
                 () => timelineEntityFactory.Create<Activity>(timeline),
-                dayStartShift.AddShift(startDate - 1),
-                dayStartShift.AddShift(endDate + 1),
+                dayStartShift.AddShift(startDate - 1).ToUTCDate(),
+                dayStartShift.AddShift(endDate + 1).ToUTCDate(),
                 office365CalenderService,
                 iIpe.Decrypt,
                 dayStartShift);

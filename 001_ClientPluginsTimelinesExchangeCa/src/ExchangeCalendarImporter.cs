@@ -163,11 +163,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 			DateTime to,
 			TimeSpan dayStartShift) {
 			var group = createGroup();
-			// DisplayKey is copied before DisplayName is set, so it keeps the value the new group
-			// had, not the name assigned below.
-			group.DisplayKey = group.DisplayName;
 
 			group.DisplayName = "Sessions and School Meetings";
+			group.DisplayKey = group.DisplayName;
 			group.Color = ColorHelper.RgbValuesToColor(120, 100, 70);
 			group.SourceId = "Sessions and School Meetings";
 

@@ -62,11 +62,11 @@ public class GoogleCalendarImporter
                         var startDateForFilter = e.StartTime;
                         var endDateForFilter = e.EndTime;
 
-                        // Keeps only events that start after the shifted range start and end
-                        // before the shifted range end. An event touching either boundary is left
-                        // out.
-                        return !(DateTimeHelper.FromUnshiftedDateTime(startDateForFilter.DateTime) <= from.AsStartDate(dayStartShift) ||
-                                 DateTimeHelper.FromUnshiftedDateTime(endDateForFilter.DateTime) >= to.AsStartDate(dayStartShift));
+                        // Keeps events that overlap the range: they end after the shifted range
+                        // start and start before the shifted range end. An event only touching a
+                        // boundary from outside is left out.
+                        return !(DateTimeHelper.FromUnshiftedDateTime(endDateForFilter.DateTime) <= from.AsStartDate(dayStartShift) ||
+                                 DateTimeHelper.FromUnshiftedDateTime(startDateForFilter.DateTime) >= to.AsStartDate(dayStartShift));
                     })
                     .Select(e =>
                     {

@@ -1,4 +1,6 @@
+using System;
 using System.Net;
+using Finkit.ManicTime.Shared.Logging;
 using WebSocketSharp.Server;
 
 namespace Plugins.Socket
@@ -6,21 +8,29 @@ namespace Plugins.Socket
     public partial class DocumentSocketServer
     {
         /// <summary>The port the browser extension connects to on this machine.</summary>
-        public const int Port = 8766;
+        public const Int32 Port = 8766;
 
-        private static readonly object serverLock = new object();
-        private static WebSocketServer server;
+        private static readonly Object _serverLock = new Object();
+        private static WebSocketServer _server;
 
+        /// <summary>A start that fails is logged; the timer's next tick tries again.</summary>
         private static void EnsureServerStarted()
         {
-            lock (serverLock)
+            lock (_serverLock)
             {
-                if (server != null && server.IsListening)
+                if (_server != null && _server.IsListening)
                     return;
 
-                server = new WebSocketServer(IPAddress.Loopback, Port);
-                server.AddWebSocketService<DocumentExtension>("/");
-                server.Start();
+                try
+                {
+                    _server = new WebSocketServer(IPAddress.Loopback, Port);
+                    _server.AddWebSocketService<DocumentExtension>("/");
+                    _server.Start();
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                }
             }
         }
     }
