@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Input;
 using Finkit.ManicTime.Plugins.Timelines;
 
 namespace Finkit.ManicTime.Common
@@ -39,15 +40,30 @@ namespace Finkit.ManicTime.Common.Localization
 
 namespace Finkit.ManicTime.Common.Core
 {
-    public class DelegateCommand
+    public class DelegateCommand : ICommand
     {
         private readonly Action execute;
+        private bool canExecute;
 
         public DelegateCommand(Action execute) => this.execute = execute;
 
-        public bool CanExecute { get; set; }
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute
+        {
+            get => canExecute;
+            set
+            {
+                canExecute = value;
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
 
         public void Execute() => execute();
+
+        bool ICommand.CanExecute(object parameter) => CanExecute;
+
+        void ICommand.Execute(object parameter) => execute();
     }
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Text.Json.Serialization;
 using ManicTime.Office365Calendar.Models;
 
@@ -68,11 +69,26 @@ namespace ManicTime.Office365Calendar
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
-    public class Office365CalendarViewModelItem
+    public class Office365CalendarViewModelItem : INotifyPropertyChanged
     {
+        private bool isChecked;
+
         public string Id { get; set; }
         public string Name { get; set; }
-        public bool IsChecked { get; set; }
+
+        public bool IsChecked
+        {
+            get => isChecked;
+            set
+            {
+                if (isChecked == value) return;
+                isChecked = value;
+                PropertyChanged(this, new PropertyChangedEventArgs(nameof(IsChecked)));
+            }
+        }
+
         public System.Windows.Media.Color CalendarColor { get; set; }
+
+        public event PropertyChangedEventHandler PropertyChanged = delegate { };
     }
 }

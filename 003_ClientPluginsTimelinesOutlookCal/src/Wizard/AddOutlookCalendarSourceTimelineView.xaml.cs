@@ -8,7 +8,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
     public partial class AddOutlookCalendarSourceTimelineView : ViewControl
     {
         /// <summary>
-        /// Has no content of its own; the view is only a host for the wizard step.
+        /// Shows the title, the update interval, the calendars to tick, the use-categories option and
+        /// the connection error of its view model.
         /// </summary>
         public AddOutlookCalendarSourceTimelineView()
         {
