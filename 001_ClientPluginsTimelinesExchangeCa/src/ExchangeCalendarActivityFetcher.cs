@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common.Servers.Repositories;
@@ -46,8 +47,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 (ExchangeCalendarTimeline)timeline,
                 () => timelineEntityFactory.Create<Group>(timeline),
                 () => timelineEntityFactory.Create<Activity>(timeline),
-                dayStartShift.AddShift(startDate - 1).ToUTCDate(),
-                dayStartShift.AddShift(endDate + 1).ToUTCDate(),
+                TimeSpan.Zero.AddShift(startDate - 1).ToUTCDate(),
+                TimeSpan.Zero.AddShift(endDate + 1).ToUTCDate(),
                 office365CalenderService,
                 iIpe.Decrypt,
                 dayStartShift);
