@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using ClientPlugins.Timelines.GoogleCalendar;
@@ -34,7 +35,9 @@ namespace Tests
                       { "id": "ev2", "subject": "Night shift", "start": "2026-12-14T22:00:00Z", "end": "2026-12-15T02:00:00Z" },
                       { "id": "ev3", "subject": "Holiday", "isAllDay": true, "start": "2026-12-15T00:00:00Z", "end": "2026-12-16T00:00:00Z" },
                       { "id": "ev4", "subject": "Trip", "isAllDay": true, "start": "2026-12-14T00:00:00Z", "end": "2026-12-15T00:00:00Z" },
-                      { "id": "ev5", "subject": "Later", "start": "2026-12-18T09:00:00Z", "end": "2026-12-18T10:00:00Z" }
+                      { "id": "ev5", "subject": "Later", "start": "2026-12-18T09:00:00Z", "end": "2026-12-18T10:00:00Z" },
+                      { "id": "ev6", "subject": "Day before", "start": "2026-12-14T09:00:00Z", "end": "2026-12-14T10:00:00Z" },
+                      { "id": "ev7", "subject": "Day after", "start": "2026-12-17T09:00:00Z", "end": "2026-12-17T10:00:00Z" }
                     ]
                   },
                   "google": {
@@ -121,14 +124,47 @@ namespace Tests
         public void ImportFailsWithTheServicesErrorOrWithoutCredentials()
         {
             var wrongPassword = new StringWriter();
+            var wrongPasswordDayView = new StringWriter();
             var noCredentials = new StringWriter();
+            var wrongPasswordSettings = Settings("""{ "ExOver2013.UserId": "alice@example.org", "ExOver2013.UserPassword": "d3Jvbmc=" }""");
 
-            Assert.Equal(1, Program.Fetch(host, Type, Settings("""{ "ExOver2013.UserId": "alice@example.org", "ExOver2013.UserPassword": "d3Jvbmc=" }"""),
+            Assert.Equal(1, Program.Fetch(host, Type, wrongPasswordSettings,
                 Program.ParseDay("2026-12-15"), Program.ParseDay("2026-12-15"), wrongPassword));
+            Assert.Equal(1, Program.DayView(host, Type, wrongPasswordSettings, new DateTime(2026, 12, 15), wrongPasswordDayView));
             Assert.Equal(1, Program.Fetch(host, Type, Settings("{}"), Program.ParseDay("2026-12-15"), Program.ParseDay("2026-12-15"), noCredentials));
 
             Assert.Contains("unauthorized", wrongPassword.ToString());
+            // The day view loader reports the failure through its callback.
+            Assert.StartsWith("error: The HTTP request is unauthorized", wrongPasswordDayView.ToString());
             Assert.Equal("error: Credentials for exchange legacy api were not found.", noCredentials.ToString().TrimEnd());
+        }
+
+        [Fact]
+        public void HttpsAddressIsRequestedOverTls()
+        {
+            // The stand-in speaks plain http, so a TLS request to it fails in the transport
+            // rather than being refused before it is sent.
+            var address = Environment.GetEnvironmentVariable(ExchangeCalendarService.EndpointSetting);
+            Environment.SetEnvironmentVariable(ExchangeCalendarService.EndpointSetting, $"https://127.0.0.1:{ServersFixture.Port}/EWS/Exchange.asmx");
+            try
+            {
+                Assert.IsAssignableFrom<CommunicationException>(Record.Exception(() =>
+                    ExchangeCalendarService.GetCalendarItems("alice@example.org", "secret", new DateTime(2026, 12, 15), new DateTime(2026, 12, 16)).ToArray()));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(ExchangeCalendarService.EndpointSetting, address);
+            }
+        }
+
+        [Fact]
+        public void RestoredCredentialsWithoutSavedExpiryDoNotThrow()
+        {
+            var timeline = (ExchangeCalendarTimeline)host.Registry.Create(Type, Type);
+            timeline.AccessToken = "token";
+            timeline.SerializedTokenCache = new[] { 1, 2, 3 };
+
+            Assert.Null(Record.Exception(() => new Office365Credentials().SetGlobalCredentialsFromTimelineOptions(timeline)));
         }
 
         [Fact]

@@ -55,6 +55,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 var results = new Dictionary<Timeline, DayViewLoadResult>();
 
+                try
+                {
                 foreach (var pair in timelinesWithTimestamps)
                 {
                     var dayStartShift = globalAppSettings.DayStartTimeSpan;
@@ -75,9 +77,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // Each timeline gets activities only, with an empty folder list.
                     results[pair.Key] = new DayViewLoadResult(activities, new Folder[0], null);
                 }
+                }
+                catch (Exception ex)
+                {
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                    return;
+                }
 
-                // The callback always receives a null exception; it is called once, after every
-                // timeline has been processed.
+                // The callback is called once: after every timeline has been processed with a
+                // null exception, or on the first failure with every timeline's result null.
                 onLoadComplete(results, null);
             });
         }

@@ -180,6 +180,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 					if (from.GetShiftedTime(dayStartShift) != clientEvent.Start.ToClockLocalTime()) {
 						continue;
 					}
+				} else if (clientEvent.End.ToClockLocalTime() <= from || clientEvent.Start.ToClockLocalTime() >= to) {
+					// Timed events fetched by the widened window that lie wholly outside from..to
+					// are dropped.
+					continue;
 				}
 
 				var activity = createActivity();

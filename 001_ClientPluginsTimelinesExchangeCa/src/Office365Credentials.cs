@@ -48,14 +48,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             try
             {
-                // Parse throws ArgumentNullException, not FormatException, when no expiry was
-                // saved.
                 ValidUntilUtc = DateTimeOffset.Parse(timeline.ValidUntilUtc);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is ArgumentNullException)
             {
-                // An unparseable saved expiry becomes MinValue, so the restored token counts as
-                // already expired.
+                // A missing or unparseable saved expiry becomes MinValue, so the restored token
+                // counts as already expired.
                 ValidUntilUtc = DateTimeOffset.MinValue;
             }
 

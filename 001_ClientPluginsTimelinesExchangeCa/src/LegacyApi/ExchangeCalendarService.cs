@@ -16,7 +16,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
         {
             var endpoint = new Uri(Environment.GetEnvironmentVariable(EndpointSetting) ?? "https://pod51004.outlook.com/EWS/Exchange.asmx");
             var binding = new BasicHttpBinding();
-            binding.Security.Mode = BasicHttpSecurityMode.TransportCredentialOnly;
+            binding.Security.Mode = endpoint.Scheme == Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly;
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
             var address = new EndpointAddress(endpoint);
 

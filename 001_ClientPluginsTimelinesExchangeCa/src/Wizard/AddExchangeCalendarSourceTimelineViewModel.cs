@@ -175,10 +175,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
                 }
                 _isEditingTimeline = true;
+                // The command is turned off before Test starts, so a failure that re-enables it
+                // before Test first yields is not overwritten.
+                TestConnectionCommand.CanExecute = false;
                 // Test is async void and is not awaited. The calendar list fills in later, and any
                 // failure shows up through Error and ConnectionStatusVisible.
                 Test();
-                TestConnectionCommand.CanExecute = false;
             }
         }
 
@@ -193,7 +195,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ShowCancelButton = true;
                 _cancellationTokenSource = new CancellationTokenSource();
                 // When editing, the argument is false; when adding, it is true. Editing also turns
-                // off TestConnectionCommand right after starting this call, so the saved token is
+                // off TestConnectionCommand just before starting this call, so the saved token is
                 // the one that gets refreshed.
                 await _authentication.RefreshTokenSilentlyAsync(!_isEditingTimeline, _cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
                 await LoadCalendarList().ConfigureAwait(continueOnCapturedContext: false);
