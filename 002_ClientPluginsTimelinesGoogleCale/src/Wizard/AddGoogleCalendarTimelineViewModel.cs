@@ -145,7 +145,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			if (isEditAction)
 			{
 				this.Title = string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? Translation.Current["Google_Title"] : this.State.EditedTimeline.DisplayName;
-				await this.LoadCalendarList();
+				try
+				{
+					await this.LoadCalendarList();
+				}
+				catch (Exception exception)
+				{
+					this.Error = exception;
+					this.ConnectionStatusVisible = true;
+				}
 			}
 
 			// Editing reuses the saved sign-in, so authorizing again is disabled.
@@ -244,8 +252,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 			var checkedCalendarList = this.CalendarList;
 
-			// Throws if the calendar list never loaded and is still null.
-			var calendarsToShow = checkedCalendarList.Where(x => x.IsChecked).ToArray();
+			// A calendar list that never loaded counts as none ticked.
+			var calendarsToShow = (checkedCalendarList ?? new GoogleCalendarListItem[0]).Where(x => x.IsChecked).ToArray();
 			// At least one calendar must be ticked; otherwise the page stays open with the error
 			// shown.
 			if (!calendarsToShow.Any())
