@@ -65,10 +65,11 @@ public static class OutlookCalendarImporter
             var outlookNamespace = Invoke(applicationObj!, StringLookup.Lookup(12037), BindingFlags.InvokeMethod, new object[] { StringLookup.Lookup(12150) });
             // Reading categories may fail with a COMException; the import then goes on with only
             // the default group per calendar.
+            IEnumerable? outlookCategories = null;
             try
             {
-                var categories = (IEnumerable)Invoke(outlookNamespace, "Categories", BindingFlags.GetProperty, Array.Empty<object>());
-                foreach (var current in categories)
+                outlookCategories = (IEnumerable)Invoke(outlookNamespace, "Categories", BindingFlags.GetProperty, Array.Empty<object>());
+                foreach (var current in outlookCategories)
                 {
                     var newGroup = getNewGroup();
                     newGroup.DisplayName = Invoke(current, "Name", BindingFlags.GetProperty, Array.Empty<object>()).ToString();
@@ -78,12 +79,16 @@ public static class OutlookCalendarImporter
                     newGroup.Color = OutlookGroups.MapOutlookColorToColor((int)Invoke(current, "Color", BindingFlags.GetProperty, Array.Empty<object>()));
                     newGroup.SourceId = newGroup.DisplayName;
                     outlookGroups.Add(newGroup);
+                    Marshal.ReleaseComObject(current);
                 }
-
-                Marshal.ReleaseComObject(categories);
             }
             catch (COMException)
             {
+            }
+            finally
+            {
+                if (outlookCategories != null)
+                    Marshal.ReleaseComObject(outlookCategories);
             }
             
             // An overlap test, not a containment test: an item matches if it starts before the
@@ -206,6 +211,7 @@ public static class OutlookCalendarImporter
                     Marshal.ReleaseComObject(eventWrapper);
                     eventWrapper = Invoke(eventsWrapper, "GetNext", BindingFlags.InvokeMethod, null);
                 }
+                Marshal.ReleaseComObject(eventsWrapper);
                 Marshal.ReleaseComObject(calendarItemsWrapper);
                 Marshal.ReleaseComObject(folder);
             }

@@ -202,7 +202,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             {
                 int intervalSeconds;
                 if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out intervalSeconds))
-                    UpdateInterval = "5.00";
+                    UpdateInterval = "600";
 
                 // A false result keeps the wizard on this page and shows the connection status.
                 if (ConnectSources())
