@@ -50,9 +50,9 @@ namespace Plugins.Visio
 
    
     private const uint ComErrorCode = 2147549450;
-    private ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetActiveDocument()
+    private DocumentInfo GetActiveDocument()
     {
-      ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo result = null;
+      DocumentInfo result = null;
       object application = null;
       try
       {
@@ -80,7 +80,7 @@ namespace Plugins.Visio
           return null;
         }
 
-        var documentInfo = new ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo();
+        var documentInfo = new DocumentInfo();
 
         CallSiteCache.GetFileNameSite ??= CreateStaticCallSite(StringTable.LookupString(21458));
         CallSiteCache.ConvertToStringSite ??= CreateConvertToStringSite();
