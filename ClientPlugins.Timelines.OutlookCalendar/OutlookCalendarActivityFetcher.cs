@@ -1,9 +1,11 @@
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Common;
@@ -35,9 +37,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             int startDate,
             int endDate,
             string query,
-            Finkit.ManicTime.Shared.ManicTimeGrammar.DefaultNodeBehavior defaultNodeBehavior)
+            DefaultNodeBehavior defaultNodeBehavior)
         {
-            OutlookCalendarActivityFetcher self = this;
             DayStartShift dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
             // Days are visited from endDate down to startDate so results come out newest first; if
             // startDate is after endDate, nothing is yielded.
@@ -46,7 +47,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 OutlookCalendarTimeline t = (OutlookCalendarTimeline)timeline;
                 // Each day's window comes from the day start shift, so a "day" may begin at an
                 // hour other than midnight.
-                Activity[] events = OutlookCalendarImporter.GetEvents(t.OutlookCalendars, t.UseCategories, () => self.timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(t), () => self.timelineEntityFactory.Create<Activity>(t), Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(i, (TimeSpan)dayStartShift), Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsEndDateTime(i, (TimeSpan)dayStartShift), (TimeSpan)dayStartShift);
+                Activity[] events = OutlookCalendarImporter.GetEvents(t.OutlookCalendars, t.UseCategories, () => timelineEntityFactory.Create<Group>(t), () => timelineEntityFactory.Create<Activity>(t), i.AsStartDateTime(dayStartShift), i.AsEndDateTime(dayStartShift), dayStartShift);
                 // Sorting by end time, latest first, keeps the order newest first within each day
                 // as well as across days.
                 foreach (Activity activity in events.OrderByDescending(a => a.EndTime))

@@ -38,35 +38,31 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
             // Loading runs off the calling thread, so onLoadComplete is invoked from the worker
             // thread.
-            ThreadHelper.QueueUserWorkItem((Action)(() =>
+            ThreadHelper.QueueUserWorkItem(() =>
             {
                 try
                 {
-                    using (Dictionary<Timeline, object>.KeyCollection.Enumerator enumerator = timelinesWithTimestamps.Keys.GetEnumerator())
+                    foreach (var current in timelinesWithTimestamps.Keys)
                     {
-                        while (enumerator.MoveNext())
+                        // A failure on one timeline is logged and reported only for that
+                        // timeline, and the loop goes on with the rest.
+                        try
                         {
-                            Timeline current = enumerator.Current;
-                            // A failure on one timeline is logged and reported only for that
-                            // timeline, and the loop goes on with the rest.
-                            try
+                            OutlookCalendarTimeline calendarTimeline = (OutlookCalendarTimeline)current;
+                            // onLoadComplete is called once per timeline with a one-entry
+                            // dictionary and a null exception on success.
+                            onLoadComplete(new[] { current }.ToDictionary(a => a, a =>
                             {
-                                OutlookCalendarTimeline calendarTimeline = (OutlookCalendarTimeline)current;
-                                // onLoadComplete is called once per timeline with a one-entry
-                                // dictionary and a null exception on success.
-                                onLoadComplete(new[] { current }.ToDictionary(a => a, a =>
-                                {
-                                    Activity[] events = OutlookCalendarImporter.GetEvents(calendarTimeline.OutlookCalendars, calendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(calendarTimeline), () => timelineEntityFactory.Create<Activity>(calendarTimeline), fromLocalTime, toLocalTime, (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift());
-                                    return new DayViewLoadResult(events, new Folder[0], null);
-                                }), null);
-                            }
-                            catch (Exception ex2)
-                            {
-                                ApplicationLog.WriteError(ex2);
-                                // On failure that timeline's result is null and the exception is
-                                // passed along.
-                                onLoadComplete(new[] { current }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex2);
-                            }
+                                Activity[] events = OutlookCalendarImporter.GetEvents(calendarTimeline.OutlookCalendars, calendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(calendarTimeline), () => timelineEntityFactory.Create<Activity>(calendarTimeline), fromLocalTime, toLocalTime, globalAppSettings.GetSnapshot().GetDayStartShift());
+                                return new DayViewLoadResult(events, new Folder[0], null);
+                            }), null);
+                        }
+                        catch (Exception ex)
+                        {
+                            ApplicationLog.WriteError(ex);
+                            // On failure that timeline's result is null and the exception is
+                            // passed along.
+                            onLoadComplete(new[] { current }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
                         }
                     }
                 }
@@ -77,7 +73,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     ApplicationLog.WriteError(ex);
                     onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
                 }
-            }));
+            });
         }
     }
 }

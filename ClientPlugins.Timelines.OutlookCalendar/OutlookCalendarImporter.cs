@@ -134,8 +134,8 @@ public static class OutlookCalendarImporter
                     // dates. Timed items of zero or negative length are dropped. All-day items
                     // pass only when their unshifted start is on or before the shifted start date
                     // of from.
-                    if ((isAllDayEvent == false && startTime <= to && endTime >= from && startTime < endTime)
-                        || (isAllDayEvent && DateTimeHelper.FromUnshiftedDateTime(startTime) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift)))
+                    if ((!isAllDayEvent && startTime <= to && endTime >= from && startTime < endTime)
+                        || (isAllDayEvent && DateTimeHelper.FromUnshiftedDateTime(startTime) <= from.AsStartDate(dayStartShift)))
                     {
                         var subject = Invoke(eventWrapper, "Subject", BindingFlags.GetProperty, null).ToString();
                         var descriptionTitle = Invoke(eventWrapper, StringLookup.Lookup(11325), BindingFlags.GetProperty, null).ToString();
@@ -189,8 +189,8 @@ public static class OutlookCalendarImporter
                         // This value is overwritten two lines below. DetailsDescription and the
                         // final tooltip are both built from the raw description.
                         activity.TooltipDescription = description;
-                        activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, description);
-                        activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, description);
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                         if (isAllDayEvent)
                         {
                             activity.StartTime = from;

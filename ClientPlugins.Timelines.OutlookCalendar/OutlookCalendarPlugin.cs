@@ -19,12 +19,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		/// Source type and timeline type share one string; code matching on either name picks up
 		/// both.
 		/// </summary>
-		public const string SourceTypeName = $"ManicTime/OutlookCalendar";
+		public const string SourceTypeName = "ManicTime/OutlookCalendar";
 		public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 		/// <summary>
 		/// Used as a resource key for the display name, so changing it breaks the lookup.
 		/// </summary>
-		private const string TimelineGenericTypeName = "ManicTime.Plugin.OutlookCalendar.Name";
+		private const string TimelineTypeInvariantDisplayName = "ManicTime.Plugin.OutlookCalendar.Name";
 
 		public OutlookCalendarPlugin(
 			ITranslator translator,
@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			var timelineType = new TimelineType(
 					pluginContext.Spec,
 					TimelineTypeName,
-					() => translator.GetTranslation(TimelineGenericTypeName))
+					() => translator.GetTranslation(TimelineTypeInvariantDisplayName))
 				.WithAllowMultipleInstances(true);
 
 			timelineTypeRegistry.RegisterTimeline(timelineType);

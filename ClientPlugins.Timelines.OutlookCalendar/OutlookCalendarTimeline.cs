@@ -1,12 +1,7 @@
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
 using System.Collections.Generic;
-using Finkit.ManicTime.Plugins.Timelines;
-using System;
-using System.Collections.Generic;
 using Finkit.ManicTime.Plugins;
-using Finkit.ManicTime.Plugins.Timelines;
-using System.Collections.Generic;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -18,10 +13,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
 				// A missing or null entry is replaced by a new empty list that is stored back, so
 				// edits to the returned list persist.
-				var r = GetPropertyValueOrDefault<List<OutlookCalendar>>(nameof(OutlookCalendars));
-				if (r == null)
-					r = OutlookCalendars = new List<OutlookCalendar>();
-				return r;
+				var outlookCalendars = GetPropertyValueOrDefault<List<OutlookCalendar>>(nameof(OutlookCalendars));
+				if (outlookCalendars == null)
+					outlookCalendars = OutlookCalendars = new List<OutlookCalendar>();
+				return outlookCalendars;
 
 			}
             // Stores the list itself, not a copy; later changes to it show up in the properties.
@@ -34,10 +29,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 // A missing value reads as false and false is written back, so the property is
                 // always present after the first read.
-                var r = GetPropertyValueOrDefault<bool?>(nameof(UseCategories));
-                if (r == null)
+                var useCategories = GetPropertyValueOrDefault<bool?>(nameof(UseCategories));
+                if (useCategories == null)
                     UseCategories = false;
-                return r.GetValueOrDefault();
+                return useCategories.GetValueOrDefault();
             }
             set => this.Properties[nameof(UseCategories)] = value;
         }

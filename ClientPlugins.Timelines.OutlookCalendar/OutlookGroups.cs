@@ -12,8 +12,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar;
 /// </summary>
 public class OutlookGroups : List<Group>
 {
-    private Group db;
-    public Group? DefaultGroup => db;
+    private Group defaultGroup;
+    public Group? DefaultGroup => defaultGroup;
 
     /// <summary>
     /// Replaces the previous default rather than adding a second one, so the list holds at most one
@@ -21,9 +21,9 @@ public class OutlookGroups : List<Group>
     /// </summary>
     public void SetDefaultGroup(Group defaultGroup)
     {
-        if (Contains(db)) Remove(db);
-        db = defaultGroup;
-        this.Add(db);
+        if (Contains(this.defaultGroup)) Remove(this.defaultGroup);
+        this.defaultGroup = defaultGroup;
+        this.Add(this.defaultGroup);
     }
 
     /// <summary>
@@ -74,8 +74,8 @@ public class OutlookGroups : List<Group>
         if (string.IsNullOrEmpty(categories)) return DefaultGroup;
         // Only the first comma-separated category counts, so "Work, Travel" is matched as "Work".
         // The match is exact and case-sensitive on DisplayName.
-        var cat = categories.Split(',').First().Trim();
-        var group = this.FirstOrDefault(a => a.DisplayName == cat);
+        var category = categories.Split(',').First().Trim();
+        var group = this.FirstOrDefault(a => a.DisplayName == category);
         return group ?? DefaultGroup;
     }
 }

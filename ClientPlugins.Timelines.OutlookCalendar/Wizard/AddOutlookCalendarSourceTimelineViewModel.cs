@@ -200,8 +200,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         {
             return Application.Current.Dispatcher.Invoke(() =>
             {
-                int intervalSeconds;
-                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out intervalSeconds))
+                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                     UpdateInterval = "600";
 
                 // A false result keeps the wizard on this page and shows the connection status.
@@ -245,7 +244,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 }
                 else
                 {
-                    timeline = (OutlookCalendarTimeline) State.EditedTimeline;
+                    timeline = (OutlookCalendarTimeline)State.EditedTimeline;
                 }
 
                 timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Outlook"];
@@ -282,7 +281,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         {
             // The day-start shift from the global settings is passed to the import so that
             // activities are grouped by the user's shifted day.
-            var activityGroupShifting = _globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+            var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
             // The start and end dates are both today's date, so only today's events are fetched.
             OutlookCalendarImporter.GetEvents(
@@ -292,7 +291,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 () => _timelineEntityFactory.Create<Activity>(timeline),
                 Clock.Now().Date,
                 Clock.Now().AddDays(0).Date,
-                activityGroupShifting
+                dayStartShift
             );
         }
 
