@@ -45,12 +45,12 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
             // Days are fetched lazily, one per iteration, so a caller that stops enumerating early
             // never requests the older days.
             var activities = m_googleCalendarImporter.GetEvents(
-                ((GoogleCalendarTimeline)timeline).TimelineKey,
+                timeline.TimelineKey,
                 () => m_timelineEntityFactory.Create<Group>(timeline),
                 () => m_timelineEntityFactory.Create<Activity>(timeline),
                 ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                i.AsStartDateTime((TimeSpan)dayStartShift),
-                i.AsEndDateTime((TimeSpan)dayStartShift));
+                i.AsStartDateTime(dayStartShift),
+                i.AsEndDateTime(dayStartShift));
             // Sorting happens per day only, so the order across days comes from the descending
             // loop, not from this sort.
             foreach (var activity in activities.OrderByDescending(a => a.EndTime))

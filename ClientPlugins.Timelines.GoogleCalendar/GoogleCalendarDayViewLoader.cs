@@ -51,7 +51,7 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
                                         // so its exceptions reach the catch below with a null
                                         // result for this timeline.
                                         var activities = m_googleCalendarImporter.GetEvents(
-                                            ((GoogleCalendarTimeline)a).TimelineKey,
+                                            a.TimelineKey,
                                             () => m_timelineEntityFactory.Create<Group>(timeline),
                                             () => m_timelineEntityFactory.Create<Activity>(timeline),
                                             ((GoogleCalendarTimeline)a).CalendarsToShow,

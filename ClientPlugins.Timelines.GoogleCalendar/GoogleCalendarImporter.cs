@@ -58,15 +58,12 @@ public class GoogleCalendarImporter
                         // All-day events are dropped here, so every activity below comes from a
                         // timed event.
                         if (e.IsAllDay) return false;
-                        
-                        var startDateForFilter = e.StartTime;
-                        var endDateForFilter = e.EndTime;
 
                         // Keeps events that overlap the range: they end after the shifted range
                         // start and start before the shifted range end. An event only touching a
                         // boundary from outside is left out.
-                        return !(DateTimeHelper.FromUnshiftedDateTime(endDateForFilter.DateTime) <= from.AsStartDate(dayStartShift) ||
-                                 DateTimeHelper.FromUnshiftedDateTime(startDateForFilter.DateTime) >= to.AsStartDate(dayStartShift));
+                        return !(DateTimeHelper.FromUnshiftedDateTime(e.EndTime.DateTime) <= from.AsStartDate(dayStartShift) ||
+                                 DateTimeHelper.FromUnshiftedDateTime(e.StartTime.DateTime) >= to.AsStartDate(dayStartShift));
                     })
                     .Select(e =>
                     {

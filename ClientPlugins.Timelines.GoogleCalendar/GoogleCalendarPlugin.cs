@@ -19,7 +19,7 @@ public class GoogleCalendarPlugin
     /// </summary>
     public const string SourceTypeName = "ManicTime/GoogleCalendar";
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
-    const string cultureProperty = "ManicTime.Plugin.GoogleCalendar.Name";
+    const string TimelineTypeInvariantDisplayName = "ManicTime.Plugin.GoogleCalendar.Name";
 
     public GoogleCalendarPlugin(
         ITranslator translator,
@@ -33,7 +33,7 @@ public class GoogleCalendarPlugin
         var timelineType = new TimelineType(
                 pluginContext.Spec,
                 TimelineTypeName,
-                () => translator.GetTranslation(cultureProperty))
+                () => translator.GetTranslation(TimelineTypeInvariantDisplayName))
             .WithAllowMultipleInstances(true);
 
         timelineTypeRegistry.RegisterTimeline(timelineType);

@@ -15,10 +15,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			var editedTimeline = (GoogleCalendarTimeline)this.State.EditedTimeline;
 
-			// New timelines read with this page's token, edited ones with the key saved on the
+			// New timelines read with this page's key, edited ones with the key saved on the
 			// timeline.
 			var calendarItems = editedTimeline == null
-				? await this.googleCalendarService.GetCalendarList(this.token)
+				? await this.googleCalendarService.GetCalendarList(this.timelineKey)
 				: await this.googleCalendarService.GetCalendarList(editedTimeline.TimelineKey);
 
 			this.CalendarList = calendarItems;

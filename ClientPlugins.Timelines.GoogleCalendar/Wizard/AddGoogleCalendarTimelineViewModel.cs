@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		/// A fresh GUID per page instance keys the stored credentials and becomes the new
 		/// timeline's TimelineKey, so sign-in and later calendar fetches share one key.
 		/// </summary>
-		private readonly string token = Guid.NewGuid().ToString();
+		private readonly string timelineKey = Guid.NewGuid().ToString();
 
 		public DelegateCommand AuthorizeCommand
 		{
@@ -103,15 +103,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 		}
 
-		private string _ConnectionErrorHelpTopic;
+		private string connectionErrorHelpTopic;
 
 		public string ConnectionErrorHelpTopic
 		{
-			get => this._ConnectionErrorHelpTopic;
+			get => this.connectionErrorHelpTopic;
 			set
 			{
-				if (this._ConnectionErrorHelpTopic == value) return;
-				this._ConnectionErrorHelpTopic = value;
+				if (this.connectionErrorHelpTopic == value) return;
+				this.connectionErrorHelpTopic = value;
 				this.OnPropertyChanged("ConnectionErrorHelpTopic");
 			}
 		}
@@ -213,7 +213,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		/// </param>
 		private async Task<bool> AuthorizeAsync(CancellationToken ct)
 		{
-			this.credentials = await this.googleCalendarService.GetCredentialsAsync(this.token, ct);
+			this.credentials = await this.googleCalendarService.GetCredentialsAsync(this.timelineKey, ct);
 			return this.credentials != null;
 		}
 
@@ -238,7 +238,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				timeline = (GoogleCalendarTimeline)this.timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, string.Empty);
 				timeline.SourceAddress = "";
 				timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
-				timeline.TimelineKey = this.token;
+				timeline.TimelineKey = this.timelineKey;
 			}
 			else
 			{
@@ -250,10 +250,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			// value.
 			timeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-			var checkedCalendarList = this.CalendarList;
-
 			// A calendar list that never loaded counts as none ticked.
-			var calendarsToShow = (checkedCalendarList ?? new GoogleCalendarListItem[0]).Where(x => x.IsChecked).ToArray();
+			var calendarsToShow = (this.CalendarList ?? new GoogleCalendarListItem[0]).Where(x => x.IsChecked).ToArray();
 			// At least one calendar must be ticked; otherwise the page stays open with the error
 			// shown.
 			if (!calendarsToShow.Any())
