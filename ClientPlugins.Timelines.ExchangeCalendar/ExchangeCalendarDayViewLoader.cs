@@ -57,26 +57,26 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 try
                 {
-                foreach (var pair in timelinesWithTimestamps)
-                {
-                    var dayStartShift = globalAppSettings.DayStartTimeSpan;
+                    foreach (var pair in timelinesWithTimestamps)
+                    {
+                        var dayStartShift = globalAppSettings.DayStartTimeSpan;
 
-                    // Subtracting the day start shift maps local times to calendar days, so with a
-                    // 04:00 day start, 02:00 on the 5th still belongs to the 4th. The end is
-                    // pushed one day later so the last day is fully covered.
-                    var activities = ExchangeCalendarImporter.GetEvents(
-                        (ExchangeCalendarTimeline)pair.Key,
-                        () => timelineEntityFactory.Create<Group>(pair.Key),
-                        () => timelineEntityFactory.Create<Activity>(pair.Key),
-                        (fromLocalTime - dayStartShift).ToUTCDate(),
-                        (toLocalTime - dayStartShift).ToUTCDate().AddDays(1),
-                        office365CalenderService,
-                        iIpe.Decrypt,
-                        dayStartShift);
+                        // Subtracting the day start shift maps local times to calendar days, so with a
+                        // 04:00 day start, 02:00 on the 5th still belongs to the 4th. The end is
+                        // pushed one day later so the last day is fully covered.
+                        var activities = ExchangeCalendarImporter.GetEvents(
+                            (ExchangeCalendarTimeline)pair.Key,
+                            () => timelineEntityFactory.Create<Group>(pair.Key),
+                            () => timelineEntityFactory.Create<Activity>(pair.Key),
+                            (fromLocalTime - dayStartShift).ToUTCDate(),
+                            (toLocalTime - dayStartShift).ToUTCDate().AddDays(1),
+                            office365CalenderService,
+                            iIpe.Decrypt,
+                            dayStartShift);
 
-                    // Each timeline gets activities only, with an empty folder list.
-                    results[pair.Key] = new DayViewLoadResult(activities, new Folder[0], null);
-                }
+                        // Each timeline gets activities only, with an empty folder list.
+                        results[pair.Key] = new DayViewLoadResult(activities, new Folder[0], null);
+                    }
                 }
                 catch (Exception ex)
                 {

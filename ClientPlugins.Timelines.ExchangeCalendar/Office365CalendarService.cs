@@ -97,21 +97,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await EnsureAuthenticated(timeline).ConfigureAwait(false);
 
-            var calendars = await dataAccessApi.GetCalendarTimeZoneSetting(credential.AccessToken).ConfigureAwait(false);
+            var timeZone = await dataAccessApi.GetCalendarTimeZoneSetting(credential.AccessToken).ConfigureAwait(false);
 
-            return calendars;
+            return timeZone;
         }
 
         private async Task EnsureAuthenticated(
             ExchangeCalendarTimeline? timeline,
             CancellationToken cancellation = default)
         {
-            var now = TimeSpan.FromMinutes(DataTables.GetInt(11));
+            var refreshMargin = TimeSpan.FromMinutes(DataTables.GetInt(11));
 
             // Refresh early: the token is treated as expiring once it is within the configured
             // number of minutes of ValidUntilUtc, so a call never starts with a token about to
             // lapse.
-            if (credential.ValidUntilUtc < DateTimeOffset.UtcNow.Add(now))
+            if (credential.ValidUntilUtc < DateTimeOffset.UtcNow.Add(refreshMargin))
             {
                 // With no saved token cache there is nothing to refresh silently, so the user has
                 // to sign in interactively.

@@ -163,7 +163,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 // An empty display name falls back to the translated default title, the same rule
                 // SaveTimeline uses.
-                Title = string.IsNullOrEmpty((State.EditedTimeline).DisplayName) ? Translation.Current["Microsoft Exchange calendar"] : State.EditedTimeline.DisplayName;
+                Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Microsoft Exchange calendar"] : State.EditedTimeline.DisplayName;
                 // The interval is shown as whole seconds in invariant culture so it parses back as
                 // an int; 1 hour is shown as "3600".
                 UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
@@ -258,12 +258,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     // The new timeline is built from the plug-in's timeline type, and
                     // SourceTypeName is the plug-in's source type.
-                    exchangeCalendarTimeline = ((ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName));
+                    exchangeCalendarTimeline = (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
                     exchangeCalendarTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                 {
-                    exchangeCalendarTimeline = ((ExchangeCalendarTimeline)State.EditedTimeline);
+                    exchangeCalendarTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
                 }
                 exchangeCalendarTimeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Microsoft Exchange calendar"] : Title;
                 // The value is a count of seconds; "60" gives a one-minute update interval.
@@ -280,24 +280,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     // Each byte of the token cache is widened to an int, so a cache of N bytes is
                     // stored as N ints, each from 0 to 255.
-                    exchangeCalendarTimeline.SerializedTokenCache = _credentials.SerializedTokenCache.Select((byte d) => (int)d).ToArray();
+                    exchangeCalendarTimeline.SerializedTokenCache = _credentials.SerializedTokenCache.Select(d => (int)d).ToArray();
                 }
                 exchangeCalendarTimeline.SourceAddress = "";
-                Office365CalendarViewModelItem[] calendarList = CalendarList;
-                Func<Office365CalendarViewModelItem, bool> predicate = (Office365CalendarViewModelItem c) => c.IsChecked;
                 // This reads CalendarList, which is only set once LoadCalendarList succeeds. If
                 // the connection never worked it is null, and the exception is caught below.
-                Office365CalendarViewModelItem[] array = (((IEnumerable<Office365CalendarViewModelItem>)calendarList).Where(predicate)).ToArray();
+                Office365CalendarViewModelItem[] selectedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
                 // At least one calendar must be checked. Otherwise nothing is added or updated and
                 // the page stays open.
-                if (!array.Any())
+                if (!selectedCalendars.Any())
                 {
                     ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["You have not selected any calendars"], Translation.Current["Error"], MessageButtons.Ok);
                     NoCalendarsSelectedMessageVisible = true;
                     return false;
                 }
                 NoCalendarsSelectedMessageVisible = false;
-                exchangeCalendarTimeline.SelectedCalendars = ((IEnumerable<Office365CalendarViewModelItem>)array).Select((Office365CalendarViewModelItem c) => c.Id).ToArray();
+                exchangeCalendarTimeline.SelectedCalendars = selectedCalendars.Select(c => c.Id).ToArray();
                 // EditedTimeline is null only when adding, so the same check decides between
                 // AddTimeline and UpdateTimeline.
                 if (State.EditedTimeline == null)
@@ -322,7 +320,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // The blocking dispatcher call runs on a pool thread so the caller gets a Task instead
             // of the UI thread waiting on itself.
-            return Task.Run(new Func<bool>(ValidateOnDispatcher));
+            return Task.Run(ValidateOnDispatcher);
         }
 
         public override WizardModel<TimelineEditorWizardState> GetNextPage()
@@ -348,7 +346,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             // Validate touches bound properties and shows a message box, so it runs on the UI
             // thread; CanMoveToNextPage reaches it from a pool thread via Task.Run and blocks on
             // Dispatcher.Invoke until it returns.
-            return Application.Current.Dispatcher.Invoke(new Func<bool>(Validate));
+            return Application.Current.Dispatcher.Invoke(Validate);
         }
 
         private bool Validate()
